@@ -271,6 +271,8 @@ namespace SQLitePlugin
 					}
 					records++;
 				}
+				reader.Dispose();
+				query.Dispose();
 
 				// Only a result of exactly one row and one column comes back as a plain value.
 				// Everything else becomes a matrix, and an empty result becomes a 0 x 0 matrix.

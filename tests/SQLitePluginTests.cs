@@ -110,9 +110,14 @@ namespace SQLitePlugin.Tests
 			plugin.Initialize();
 			Query(":memory:", "create table kept (n)");
 			Assert.Equal("mat(0, 0)", Query(":memory:", "select * from kept"));
+			string path = NewDatabase("w.db");
+			Assert.Equal("\"wal\"", Query(path, "pragma journal_mode = wal"));
+			Query(path, "create table t (n)");
 
 			plugin.Dispose();
 			Assert.False(File.Exists(Path.Combine(pluginDir, "SQLitePlugin.log")));
+			// The last connection to close removes the write-ahead log, unless a statement is left open.
+			Assert.False(File.Exists(path + "-wal"));
 			Assert.ThrowsAny<Exception>(() => Query(":memory:", "select * from kept"));
 		}
 	}
