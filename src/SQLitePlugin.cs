@@ -20,7 +20,7 @@ namespace SQLitePlugin
 
 		private string SQLite64 = "System.Data.SQLite.x64.dll";
 
-		private List<Object> Connections = new List<Object>();
+		private List<SQLiteConnection> Connections = new List<SQLiteConnection>();
 
 		// Used only for debugging
 		private void Log(string text)
@@ -66,7 +66,7 @@ namespace SQLitePlugin
 			string connstr = "Data Source=\"" + dbpath + "\";Version=3;FailIfMissing=True";
 			// Connections are reused by matching the exact connection string. The same file
 			// written as a different path string opens a second connection.
-			var con = (SQLiteConnection)Connections.Find(x => ((SQLiteConnection)x).ConnectionString == connstr);
+			var con = Connections.Find(x => x.ConnectionString == connstr);
 			if (con == null)
 			{
 				con = new SQLiteConnection(connstr);
@@ -304,7 +304,7 @@ namespace SQLitePlugin
 			{
 				// Dispose may run while the program starts or stops. Any failure here is ignored,
 				// and the log file is deleted together with the connections.
-				Connections.ForEach(x => ((SQLiteConnection)x).Close());
+				Connections.ForEach(x => x.Close());
 
 				// Remove the log file on every dispose (all plugins are disposed everytime the application is started or stopped)
 				if (File.Exists(LogFile))
